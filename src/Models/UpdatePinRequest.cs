@@ -1,0 +1,11 @@
+using System.ComponentModel.DataAnnotations;
+
+namespace PennyMap.Server.Models;
+
+public class UpdatePinRequest
+{
+    public string? Tags { get; set; }
+    public string? Notes { get; set; }
+    public string? DeviceId { get; set; }
+    [Range(0, double.MaxValue)] public decimal? PriceUsd { get; set; }
+}
