@@ -5,7 +5,8 @@ using System.Globalization;
 var app = WebApplication.Create(args);
 var inv = CultureInfo.InvariantCulture;
 
-var places = File.ReadLines(Path.Combine(app.Environment.ContentRootPath, "places.csv")).Skip(1)
+var places = File.ReadLines(Path.Combine(app.Environment.ContentRootPath, "places.csv"))
+    .Where(line => !line.StartsWith('#')).Skip(1)
     .Select(line => line.Split(','))
     .Select((f, i) => new Place(i + 1, f[0], f[1], double.Parse(f[2], inv), double.Parse(f[3], inv)))
     .ToList();
