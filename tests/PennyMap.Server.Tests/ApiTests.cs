@@ -163,7 +163,7 @@ public class ApiTests : IClassFixture<ApiFactory>
 
         config["Nominatim:BaseUrl"] = "http://127.0.0.1:1/";
         Assert.Contains("Berlin", await http.GetStringAsync(url));
-        Assert.Equal(HttpStatusCode.BadRequest, (await http.GetAsync("/api/geocode/search?q=b")).StatusCode);
+        Assert.Equal(HttpStatusCode.BadRequest, await StatusAsync("/api/geocode/search?q=b"));
     }
 
     [Fact]
