@@ -104,7 +104,7 @@ public class PinsController : ControllerBase
         if (!string.IsNullOrWhiteSpace(req.DeviceId))
             pin.DeviceId = req.DeviceId;
 
-        if (req.Tags != null || req.Notes != null)
+        if (req.Tags != null || req.Notes != null || !string.IsNullOrWhiteSpace(req.DeviceId))
             await _db.SaveChangesAsync(ct);
 
         if (req.PriceUsd.HasValue)
