@@ -9,7 +9,7 @@ public class GeocodeController : ControllerBase
 {
     private readonly NominatimCacheService _nominatim;
 
-    public GeocodeController(NominatimCacheService n) => _nominatim = n;
+    public GeocodeController(NominatimCacheService nominatim) => _nominatim = nominatim;
 
     [HttpGet("search")]
     public async Task<IActionResult> Search([FromQuery] string q, [FromQuery] string? lang, CancellationToken ct)
@@ -17,8 +17,7 @@ public class GeocodeController : ControllerBase
         if (string.IsNullOrWhiteSpace(q) || q.Length < 2)
             return BadRequest("q is required (min 2 chars).");
 
-        var result = await _nominatim.SearchAsync(q, lang, ct);
-        return Ok(result);
+        return Ok(await _nominatim.SearchAsync(q, lang, ct));
     }
 
     [HttpGet("reverse")]
