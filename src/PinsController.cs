@@ -148,8 +148,7 @@ public class PinsController : ControllerBase
             .ToListAsync(ct);
 
         allPrices.Sort();
-        decimal median = Median(allPrices);
-        pin.PriceUsd = median;
+        pin.PriceUsd = Median(allPrices);
         pin.PriceReportCount = allPrices.Count;
         pin.VerifiedAt = DateTime.UtcNow;
         await _db.SaveChangesAsync(ct);
